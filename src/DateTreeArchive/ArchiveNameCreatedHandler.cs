@@ -1,0 +1,4 @@
+namespace Dorvatix.DateTreeArchive
+{
+    public delegate void ArchiveNameCreatedHandler(ArchiveEventArgs e);
+}

@@ -1,0 +1,44 @@
+using System.Web.UI;
+using System.Web.UI.WebControls;
+using EPiServer.DataAbstraction;
+using EPiServer.Web.WebControls;
+using EPiServer.Core;
+
+namespace Dorvatix.DateTreeArchive
+{
+    internal class InputPageType : InputBase
+    {
+        private readonly DropDownList _ddl = new DropDownList
+        {
+            DataSource = PageType.List(),
+            DataTextField = "LocalizedName",
+            DataValueField = "ID"
+        };
+
+        public InputPageType()
+        {
+            _ddl.DataBind();
+            _ddl.Items.Insert(0, string.Empty);
+        }
+
+        public int PageTypeID
+        {
+            get
+            {
+                int typeID;
+                int.TryParse(_ddl.SelectedValue, out typeID);
+
+                return typeID;
+            }
+            set
+            {
+                _ddl.SelectedValue = value.ToString();
+            }
+        }
+
+        protected override void CreateChildControls()
+        {
+            Controls.Add(_ddl);
+        }
+    }
+}
