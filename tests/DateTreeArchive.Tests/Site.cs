@@ -24,6 +24,7 @@ namespace Dorvatix.DateTreeArchive.Tests
             PageType.List().Clear();
             PageType.List().AddRange(new[] { new PageType { ID = StandardPageType, LocalizedName = "Standard" }, new PageType { ID = ContainerPageType, LocalizedName = "Container" } });
             ScheduledJob.List().Clear();
+            PrincipalInfo.CurrentPrincipal = PrincipalInfo.CreatePrincipal("editor");
             SaveSettings(subFolderFormat, subArchivePageType, runAsUser);
         }
 
