@@ -32,7 +32,7 @@ namespace Dorvatix.DateTreeArchive
             }
             set
             {
-                _ddl.SelectedValue = value.ToString();
+                _ddl.SelectedIndex = _ddl.Items.IndexOf(_ddl.Items.FindByValue(value.ToString()));
             }
         }
 

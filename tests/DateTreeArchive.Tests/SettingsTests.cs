@@ -40,6 +40,8 @@ namespace Dorvatix.DateTreeArchive.Tests
             Assert.Equal(Site.ContainerPageType, input.PageTypeID);
             list.SelectedIndex = 0;
             Assert.Equal(0, input.PageTypeID);
+            input.PageTypeID = 0;
+            input.DataBind();
         }
     }
 }
