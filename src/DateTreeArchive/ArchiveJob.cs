@@ -243,15 +243,15 @@ namespace Dorvatix.DateTreeArchive
         private static PageReference CreateDateArchiveContainer(PageData pageToArchive, DateFormat dateFormat, PageReference archiveTarget, int subArchivePageTypeID)
         {
             PageData targetContainerByName = null;
-            string[] potesntialContainerNames = GetAllArchiveLanguageNames(pageToArchive, dateFormat);
-            string isMatch = string.Format(string.Format("^{0}$", string.Join("$|^", potesntialContainerNames)));
+            string[] potentialContainerNames = GetAllArchiveLanguageNames(pageToArchive, dateFormat);
+            string containerNamePattern = string.Format(string.Format("^{0}$", string.Join("$|^", potentialContainerNames)));
 
             // Look for an existing container in all languages
             foreach (LanguageNode node in LanguageManager.Instance.GetLanguages())
             {
                 foreach (PageData targetChild in DataFactory.Instance.GetChildren(archiveTarget, new LanguageSelector(node.Name), -1, -1))
                 {
-                    if (Regex.IsMatch(targetChild.PageName, isMatch, RegexOptions.IgnoreCase))
+                    if (Regex.IsMatch(targetChild.PageName, containerNamePattern, RegexOptions.IgnoreCase))
                     {
                         targetContainerByName = targetChild;
                         break;
