@@ -231,12 +231,10 @@ namespace Dorvatix.DateTreeArchive
         {
             foreach (string pl in pageData.PageLanguages.Where(pl => !pl.Equals(pageData.LanguageBranch, StringComparison.InvariantCultureIgnoreCase)))
             {
-                {
-                    PageData localized = pageData.GetPageLanguage(pl).CreateWritableClone();
-                    LogDebugFormat("Setting stop publish date to null on page language ’{0}’", pl);
-                    localized["PageStopPublish"] = null;
-                    DataFactory.Instance.Save(localized, saveAction, AccessLevel.NoAccess);
-                }
+                PageData localized = pageData.GetPageLanguage(pl).CreateWritableClone();
+                LogDebugFormat("Setting stop publish date to null on page language ’{0}’", pl);
+                localized["PageStopPublish"] = null;
+                DataFactory.Instance.Save(localized, saveAction, AccessLevel.NoAccess);
             }
         }
 
