@@ -77,8 +77,8 @@ namespace Dorvatix.DateTreeArchive
             }
             
             PageData clonePage = pageToArchive.CreateWritableClone();
-            SaveAction changed = clonePage.CheckPublishedStatus(PagePublishedStatus.Published) ? SaveAction.Publish : SaveAction.Save;
-            SaveAction save = changed | SaveAction.ForceNewVersion;
+            SaveAction publishOrSave = clonePage.CheckPublishedStatus(PagePublishedStatus.Published) ? SaveAction.Publish : SaveAction.Save;
+            SaveAction save = publishOrSave | SaveAction.ForceNewVersion;
 
             clonePage.ArchiveLink = archiveTarget;
             clonePage["PageStopPublish"] = null;
